@@ -169,7 +169,7 @@ namespace IppInstaller
             }
 
             // Install printer silently - this is the case if double-clicked the .exe file
-            Silent = true;
+            if (CONFIG_FROM_FILE_VERSION_INFO) { Silent = true; }
 
             try
             {
