@@ -93,7 +93,8 @@ namespace IppInstaller
 
         /// <summary>
         /// A UDP Connect sends no packet; it only makes the system choose the local address that
-        /// routes outward. Returns empty when there is no route.
+        /// routes outward. Returns empty when there is no route. The address is the setting
+        /// IPP_INSTALLER_ROUTE_ADDRESS (an environment variable), 8.8.8.8 when it is not set.
         /// </summary>
         private static string GetIpAddress()
         {
@@ -103,7 +104,7 @@ namespace IppInstaller
             {
                 using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, 0))
                 {
-                    socket.Connect("8.8.8.8", 65530);
+                    socket.Connect(Environment.GetEnvironmentVariable("IPP_INSTALLER_ROUTE_ADDRESS") ?? "8.8.8.8", 65530);
                     IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
                     ip = endPoint.Address.ToString();
                 }
