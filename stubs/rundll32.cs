@@ -11,7 +11,11 @@ static class Rundll32
 
     static int Main(string[] args)
     {
-        Func<string, string> option = name => Array.IndexOf(args, name) >= 0 ? args.ElementAtOrDefault(Array.IndexOf(args, name) + 1) : null;
+        string option(string name)
+        {
+            int index = Array.IndexOf(args, name);
+            return index >= 0 ? args.ElementAtOrDefault(index + 1) : null;
+        }
         using (RegistryKey printers = Registry.LocalMachine.CreateSubKey(PRINTER_REG_KEY))
         {
             // /dl /n NAME: delete the queue
