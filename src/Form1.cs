@@ -175,10 +175,8 @@ namespace IppInstaller
                         installed = false;
                     }
                 }
-                // Installing the printer, checking the queue and all vendor settings happen only
-                // when this box is checked. Otherwise only the certificate step runs before the
-                // result is reported.
-                if (cb_install_driver.Checked)
+                // Installing the printer, checking the queue and all vendor settings always run;
+                // the driver box only decides whether the driver's .inf is handed to printui.
                 {
                     try
                     {
@@ -319,7 +317,7 @@ namespace IppInstaller
                 {
                     try
                     {
-                        label_result.Text += "Program will be closed automatically in 1 minute.";
+                        label_result.BeginInvoke((MethodInvoker)delegate { label_result.Text += "Program will be closed automatically in 1 minute."; });
                         Thread.Sleep(TimeSpan.FromMinutes(1));
                         Logger.Always($"ERROR 1013. Automatically exiting program after 1 minute.");
                         Program.Exit(1013, "", "");

@@ -33,6 +33,24 @@ namespace IppInstaller.Tests
         }
 
         [Fact]
+        public void InstallFromTheWindowWithoutTheDriverBoxFailsAndClosesItself()
+        {
+            var installer = new Installer();
+            installer.Driver("Test Printer");
+            installer.Config = "server=http://127.0.0.1:631/w\nname=Window Printer\n";
+            using (Process program = installer.Start())
+            {
+                // Untick the driver box, then Tab on to the Install button
+                Xdotool("windowfocus --sync " + Windows(1)[0] + " key Tab Tab space Tab space");
+
+                Assert.True(program.WaitForExit(90000));
+                Assert.Equal(Installer.Code(1013), program.ExitCode);
+            }
+            Assert.False(Directory.Exists(installer.Queue("Window Printer")));
+            Assert.Contains("Finished installing printer >Window Printer< to server >http://127.0.0.1:631/w< with errors.", installer.Log);
+        }
+
+        [Fact]
         public void GermanTexts()
         {
             string version = Program.Version;
