@@ -50,6 +50,8 @@ namespace IppInstaller
                         throw new Exception("Can't install printer. Timeout (2 minutes) reached.");
                     }
                 }
+                // Waits until the redirected output has been read to its end.
+                p.WaitForExit();
                 // Only standard output lines are returned; empty lines are dropped.
                 return(command_output);
             }
@@ -67,10 +69,11 @@ namespace IppInstaller
                 } else {
                     p.StartInfo.Arguments += " /b \"bririTo IPP\"";
                 }
+                // /if installs the printer; /f names the driver's INF, left out when none is given.
+                p.StartInfo.Arguments += " /if";
                 if (!String.IsNullOrEmpty(printerDriverInf))
                 {
-                    // /if installs via the INF given by /f; skipped when no INF is given.
-                    p.StartInfo.Arguments += " /if /f \"" + Quote(printerDriverInf) + "\"";
+                    p.StartInfo.Arguments += " /f \"" + Quote(printerDriverInf) + "\"";
                 }
                 if (!String.IsNullOrEmpty(ippUrl))
                 {
@@ -116,6 +119,8 @@ namespace IppInstaller
                         throw new Exception("Can't install printer. Timeout (2 minutes) reached.");
                     }
                 }
+                // Waits until the redirected output has been read to its end.
+                p.WaitForExit();
                 // Returned when the process exits; its exit code is not checked.
                 return(command_output);
             }
