@@ -120,6 +120,7 @@ namespace IppInstaller
                     Logger.Error("Error while reading " + s + " Exception= " + ex?.ToString());
                 }
             } 
+            printerKey.Close();
             return ret;
         }
 
@@ -146,6 +147,7 @@ namespace IppInstaller
                 }
 
             }
+            printerKey.Close();
             return ret;
         }
 
@@ -272,9 +274,9 @@ namespace IppInstaller
             {
                 return null;                
             }
-            // Each byte maps to one ASCII character; bytes above 127 become '?', and every hyphen
-            // is removed.
-            return Encoding.ASCII.GetString(rawPrefsAsByte).Replace("-", "");
+            // Each byte maps to the character of the same code (Latin-1), so writing the string
+            // back gives the same bytes.
+            return Encoding.GetEncoding("ISO-8859-1").GetString(rawPrefsAsByte);
         }
 
         /**

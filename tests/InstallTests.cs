@@ -10,7 +10,7 @@ namespace IppInstaller.Tests
 {
     public class InstallTests
     {
-        const string UniversalDefaults = "<Settings><Item id=\"JobEndPjl\" value=\"False\"/><Item id=\"ModelSelection\" value=\"Generic\"/></Settings>";
+        const string UniversalDefaults = "<Settings><Item id=\"JobEndPjl\" value=\"False\"/><Item id=\"ModelSelection\" value=\"Generic\"/><Item id=\"Department\" value=\"B\u00fcro-1\"/></Settings>";
 
         /// <summary>A self-signed certificate (DER, base64) for the download and certificate steps.</summary>
         const string Certificate = "MIICIDCCAYmgAwIBAgIUdTlTK2wrwdh+qo8m73t2f/RmTjswDQYJKoZIhvcNAQELBQAwITEfMB0GA1UEAwwWSXBwSW5zdGFsbGVyIFRlc3QgUm9vdDAgFw0yNjEyMTMxMjMxMTBaGA8yMTI2MTExOTEyMzExMFowITEfMB0GA1UEAwwWSXBwSW5zdGFsbGVyIFRlc3QgUm9vdDCBnzANBgkqhkiG9w0BAQEFAAOBjQAwgYkCgYEAx0IJm7S7TGHiEALywvOnYNAhnmAvdshkTiC8F23fGBeQkYIIEj5WdbM21ShitXwT1XoFOEG6EJuGiZ8znG5AguVKeXyzZwatMlxO2gGDYly9q1mP7mPPpVR4+cEfvOUBAJWbUIgDAh0lubu6WhIrlqy7k+OTKfBhvWUSz8Js3j8CAwEAAaNTMFEwHQYDVR0OBBYEFGBrDyOw6oS9G46ot3hoyjuEfjoqMB8GA1UdIwQYMBaAFGBrDyOw6oS9G46ot3hoyjuEfjoqMA8GA1UdEwEB/wQFMAMBAf8wDQYJKoZIhvcNAQELBQADgYEAm/133rKuhYniCLzTNEzUlyrsvC1vkXJFaDzTV6V4XCIECBtqt/Qc9WXC229I9hw8UXNWNoQcyFt86fdMyUS91ieuDFXyuhbtvABSo6JsF+RF086F+Ob15tF4Z7hbjbB8EcHrXCTYzbMcIstGYbjPkxHAK8dQF5rRFcn/Z4evIdQ=";
@@ -25,7 +25,7 @@ namespace IppInstaller.Tests
             Assert.Equal(0, installer.Run());
 
             Assert.True(Directory.Exists(installer.Queue("Office Printer")));
-            Assert.Equal("<Settings><Item id=\"JobEndPjl\" value=\"True\"/><Item id=\"ModelSelection\" value=\"Weisshorn\"/></Settings>",
+            Assert.Equal("<Settings><Item id=\"JobEndPjl\" value=\"True\"/><Item id=\"ModelSelection\" value=\"Weisshorn\"/><Item id=\"Department\" value=\"B\u00fcro-1\"/></Settings>",
                 installer.DriverData("Office Printer", "TOSHPrinterDefaultsPSettings"));
             string[] log = installer.Log.Trim().Split('\n');
             Assert.Contains(log, l => l.Contains(" INFO ") && l.Contains("[root@") && l.Contains(" - 127.0.0.1]"));

@@ -103,7 +103,7 @@ namespace IppInstaller.Tests
         {
             XElement value = XDocument.Load(Path.Combine(Queue(queue), "printerdriverdata/values.xml")).Root.Elements()
                 .Single(v => (string)v.Attribute("name") == valueName);
-            return (string)value.Attribute("type") == "bytearray" ? Encoding.ASCII.GetString(Convert.FromBase64String(value.Value)) : value.Value;
+            return (string)value.Attribute("type") == "bytearray" ? Encoding.UTF8.GetString(Convert.FromBase64String(value.Value)) : value.Value;
         }
     }
 }
