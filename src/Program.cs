@@ -412,11 +412,11 @@ namespace IppInstaller
                 {
                     if (UninstallAll)
                     {
-                        Exit(0, "ERROR 1016 while uninstalling printer " + Name + ": " + e.ToString());
+                        Exit(1016, "ERROR 1016 while uninstalling printer " + Name + ": " + e.ToString());
                     }
                     else
                     {
-                        Exit(0, "ERROR 1016 while uninstalling: " + e.ToString());
+                        Exit(1016, "ERROR 1016 while uninstalling: " + e.ToString());
                     }
                 }
 
@@ -464,6 +464,7 @@ namespace IppInstaller
                         {
                             Directory.CreateDirectory(CERTIFICATE_DIR);
                         }
+                        Directory.CreateDirectory(CERTIFICATE_DIR_DOWNLOAD);
 
                         using (WebClient client = new WebClient())
                         {
@@ -474,6 +475,7 @@ namespace IppInstaller
                         {
                             Logger.Info("Downloaded certificate to " + certificateTextFile);
 
+                            File.Delete(certificateFilePath);
                             File.Move(certificateTextFile, certificateFilePath);
                             Logger.Info("Rename certificate to " + certificateFilePath);
                         }
@@ -506,6 +508,7 @@ namespace IppInstaller
 
                             if (DRIVER_ZIP_DOWNLOAD != DRIVER_ZIP)
                             {
+                                File.Delete(DRIVER_ZIP);
                                 File.Move(DRIVER_ZIP_DOWNLOAD, DRIVER_ZIP);
                             }
                         }
