@@ -203,12 +203,10 @@ namespace IppInstaller
                         installed = false;
                         Logger.Error("ERROR 1008 while installing printer: " + ex.ToString());
                     }
-                    IEnumerable<string> printerQueues;
                     bool exists = false;
                     // Queues are read again after installing. Unlike the check before installing,
                     // this comparison ignores case.
-                    printerQueues = JobEndPjl.GetQueues();
-                    foreach (string a in printerQueues)
+                    foreach (string a in JobEndPjl.GetQueues())
                     {
                         Logger.Info("Printer2=" + a);
                         if (a.ToLower() == tb_printer_name.Text.ToLower())

@@ -291,8 +291,7 @@ namespace IppInstaller
             // two digits and shifts the byte pairs after it.
             foreach (char s in value)
             {
-                int tmp = s; 
-                hex = hex + string.Format("{0:x2}", Convert.ToUInt32(tmp.ToString()));
+                hex = hex + string.Format("{0:x2}", (int)s);
               
             }
            
@@ -404,7 +403,7 @@ namespace IppInstaller
 
                 // After a minute the process is killed and an exception is thrown; any other
                 // outcome, failures included, is only logged.
-                if (!process.WaitForExit(Convert.ToInt32(60000.0)))
+                if (!process.WaitForExit(60000))
                 {
                     process.Kill();
                     throw new Exception("Can't change printer's setting. Timeout (1 minute) reached.");
@@ -473,7 +472,7 @@ namespace IppInstaller
                 process.StartInfo.UseShellExecute = false;
                 process.Start();
 
-                if (!process.WaitForExit(Convert.ToInt32(60000.0)))
+                if (!process.WaitForExit(60000))
                 {
                     process.Kill();
                     throw new Exception("Can't set printer's properties. Timeout (1 minute) reached.");

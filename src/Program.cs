@@ -331,7 +331,7 @@ namespace IppInstaller
                     ROOT_DIR = Path.Combine(ROOT_DIR, processName);
                     if (!Directory.Exists(ROOT_DIR))
                     {
-                        Directory.CreateDirectory((ROOT_DIR));
+                        Directory.CreateDirectory(ROOT_DIR);
                     }
 
                     CERTIFICATE_DIR = Path.Combine(ROOT_DIR, "certificate");
