@@ -43,7 +43,7 @@ namespace IppInstaller
             this.tb_printer_name.Name = "tb_printer_name";
             this.tb_printer_name.Size = new System.Drawing.Size(215, 20);
             this.tb_printer_name.TabIndex = 1;
-            this.tb_printer_name.TextChanged += new System.EventHandler(this.tb_ipp_server_TextChanged);
+            this.tb_printer_name.TextChanged += new System.EventHandler(this.tb_printer_name_TextChanged);
             // 
             // label_ipp_server
             // 
@@ -60,7 +60,7 @@ namespace IppInstaller
             this.tb_ipp_server.Name = "tb_ipp_server";
             this.tb_ipp_server.Size = new System.Drawing.Size(215, 20);
             this.tb_ipp_server.TabIndex = 3;
-            this.tb_ipp_server.TextChanged += new System.EventHandler(this.tb_printer_name_TextChanged);
+            this.tb_ipp_server.TextChanged += new System.EventHandler(this.tb_ipp_server_TextChanged);
             // 
             // cb_install_driver
             // 

@@ -340,8 +340,6 @@ namespace IppInstaller
 
         private void tb_ipp_server_TextChanged(object sender, EventArgs e)
         {
-            // Both text handlers only recompute the button state, so either one may be wired to
-            // either text box.
             SetInstallButton();
         }
 

@@ -10,7 +10,7 @@ namespace IppInstaller
         /// Strips double quotes rather than escaping them, so a value cannot close the quoted
         /// argument early.
         /// </summary>
-        private static string Quote(string value)
+        private static string RemoveQuotes(string value)
         {
             if (value == null)
                 return value;
@@ -24,7 +24,7 @@ namespace IppInstaller
                 p.StartInfo.FileName = "rundll32.exe";
                 p.StartInfo.Arguments = "printui.dll,PrintUIEntry";
                 // /dl deletes the local printer named by /n; /q suppresses printui message boxes.
-                p.StartInfo.Arguments += " /dl /q /n \"" + Quote(printerName) + "\"";
+                p.StartInfo.Arguments += " /dl /q /n \"" + RemoveQuotes(printerName) + "\"";
                 string command_output = String.Empty;
                 Logger.Info("Command line: "+p.StartInfo.FileName+" "+p.StartInfo.Arguments);
                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -65,7 +65,7 @@ namespace IppInstaller
                 p.StartInfo.Arguments = "printui.dll,PrintUIEntry";
                 // Without a name the base printer name falls back to a fixed default.
                 if(!String.IsNullOrEmpty(printerName)) {
-                    p.StartInfo.Arguments += " /b \"" + Quote(printerName) + "\"";
+                    p.StartInfo.Arguments += " /b \"" + RemoveQuotes(printerName) + "\"";
                 } else {
                     p.StartInfo.Arguments += " /b \"bririTo IPP\"";
                 }
@@ -73,11 +73,11 @@ namespace IppInstaller
                 p.StartInfo.Arguments += " /if";
                 if (!String.IsNullOrEmpty(printerDriverInf))
                 {
-                    p.StartInfo.Arguments += " /f \"" + Quote(printerDriverInf) + "\"";
+                    p.StartInfo.Arguments += " /f \"" + RemoveQuotes(printerDriverInf) + "\"";
                 }
                 if (!String.IsNullOrEmpty(ippUrl))
                 {
-                    p.StartInfo.Arguments += " /r \"" + Quote(ippUrl) + "\"";
+                    p.StartInfo.Arguments += " /r \"" + RemoveQuotes(ippUrl) + "\"";
                 } else
                 {
                     // The URL is required: missing it throws before any process starts.
@@ -89,7 +89,7 @@ namespace IppInstaller
                 {
                     if (!String.IsNullOrEmpty(modelName))
                     {
-                        p.StartInfo.Arguments += " /m \"" + Quote(modelName) + "\"";
+                        p.StartInfo.Arguments += " /m \"" + RemoveQuotes(modelName) + "\"";
                     }
                     else
                     {

@@ -375,13 +375,13 @@ namespace IppInstaller
                             }
                         }
 
-                        var file2 = Path.GetDirectoryName(Application.ExecutablePath);
+                        var executableDirectory = Path.GetDirectoryName(Application.ExecutablePath);
                         var rmdir = string.Empty;
-                        if (!string.IsNullOrEmpty(file2))
+                        if (!string.IsNullOrEmpty(executableDirectory))
                         {
-                            if (file2.Contains("bririTo"))
+                            if (executableDirectory.Contains("bririTo"))
                             {
-                                rmdir = "|rmdir \"" + file2 + "\"";
+                                rmdir = "|rmdir \"" + executableDirectory + "\"";
                             }
                         }
                         Process.Start(new ProcessStartInfo()
